@@ -108,11 +108,9 @@ namespace ToolkitAuthentication
 
             try
             {
-                client.BaseAddress = new Uri(url);
-
-                // The request is resolved relative to BaseAddress. Waiting on Result makes the COM
-                // call synchronous.
-                var response = client.GetAsync(request).Result;
+                // The request is resolved relative to url, not through BaseAddress, which a kept
+                // client refuses once it has sent. Waiting on Result makes the COM call synchronous.
+                var response = client.GetAsync(new Uri(new Uri(url), request)).Result;
                 var content = response.Content.ReadAsStringAsync().Result;
                 // Data is replaced only on success. After a failed call it still holds the
                 // previous response's bytes.

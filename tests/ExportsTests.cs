@@ -97,6 +97,10 @@ namespace ToolkitAuthentication.Tests
             toolkit.SetProxy(Servers.ProxyName, "user", "password", null, 1, 2, 1, 0);
             Assert.Equal(200, toolkit.GetRequest("/file.txt", Servers.Service));
             Assert.Equal(Servers.Body, toolkit.Read());
+
+            // Another proxyType keeps the client that has already sent a request.
+            toolkit.SetProxy(Servers.ProxyName, "user", "password", null, 1, 0, 1, 0);
+            Assert.Equal(200, toolkit.GetRequest("/file.txt", Servers.Service));
         }
 
         [Fact]
