@@ -73,6 +73,8 @@ namespace ToolkitAuthentication
 
                         // A new client is built on every request, so proxy changes made through
                         // SetProxy take effect on the next call.
+                        // The previous client is disposed with its handler and connections.
+                        client.Dispose();
                         client = new HttpClient(httpClientHandler);
                         break;
                     case 1:
@@ -90,6 +92,7 @@ namespace ToolkitAuthentication
                             UseProxy = true,
                         };
 
+                        client.Dispose();
                         client = new HttpClient(httpClientHandler2);
                         break;
                 }
@@ -102,6 +105,7 @@ namespace ToolkitAuthentication
                     UseDefaultCredentials = true,
                     UseProxy = false
                 };
+                client.Dispose();
                 client = new HttpClient(httpClientHandler);
             }
 
@@ -112,14 +116,14 @@ namespace ToolkitAuthentication
                 // client refuses once it has sent. Waiting on Result makes the COM call synchronous.
                 var response = client.GetAsync(new Uri(new Uri(url), request)).Result;
                 var content = response.Content.ReadAsStringAsync().Result;
-                // Data is replaced only on success. After a failed call it still holds the
-                // previous response's bytes.
+                // Data holds this call's response body; a call with no response clears it below.
                 Data = response.Content.ReadAsByteArrayAsync().Result;
 
                 return (Int32)response.StatusCode;
         }
             catch(Exception ex)
             {
+                Data = null;
                 // Blocking on Result wraps failures in an AggregateException. This unwraps it,
                 // then HttpRequestException, then WebException, to reach the server's response if
                 // there was one.
@@ -159,7 +163,7 @@ namespace ToolkitAuthentication
 
         public Int32 ReadSize()
         {
-            // Returns 0 both before any successful request and for an empty body.
+            // Returns 0 before any response, after a call with no response, and for an empty body.
             return Data?.Length ?? 0;
         }
     }
