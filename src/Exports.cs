@@ -84,7 +84,7 @@ namespace ToolkitAuthentication
                         if (proxy.authReq != 0)
                             defaultProxy.Credentials = new NetworkCredential(proxy.username, proxy.password);
 
-                        var httpClientHandler2 = new HttpClientHandler
+                        var defaultProxyHandler = new HttpClientHandler
                         {
                             Proxy = defaultProxy,
                             PreAuthenticate = true,
@@ -93,7 +93,7 @@ namespace ToolkitAuthentication
                         };
 
                         client.Dispose();
-                        client = new HttpClient(httpClientHandler2);
+                        client = new HttpClient(defaultProxyHandler);
                         break;
                 }
             }
